@@ -224,7 +224,7 @@ namespace TextEditor.Highlighting
                                 {
                                     if (syntaxRule.Style != null)
                                     {
-                                        ApplyStyle(offset + match.Index, subRuleGroup.Captures[i], document, syntaxRule.Style);
+                                        ApplyStyle(offset, subRuleGroup.Captures[i], document, syntaxRule.Style);
                                     }
 
                                     if (!string.IsNullOrEmpty(subText) && syntaxRule.InnerRegex != null)
@@ -237,7 +237,7 @@ namespace TextEditor.Highlighting
                     }
                 }
 
-                int length = match.Length > 0 ? match.Length : 1;
+                int length = match.Index + (match.Length > 0 ? match.Length : 1);
                 offset += length;
                 text = text.Substring(length);
             }
@@ -268,7 +268,7 @@ namespace TextEditor.Highlighting
             for (int i = startLine; i <= endLine; i++)
             {
                 var line = document.GetLineSegment(i);
-                var length = i == endLine ? (realEnd - line.Offset - startOffset) : line.Length;
+                var length = i == endLine ? (realEnd - line.Offset - startOffset) : line.Length - startOffset;
                 if (length > line.Length)
                 {
                     length = line.Length;
