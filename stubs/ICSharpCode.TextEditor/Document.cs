@@ -101,8 +101,8 @@ namespace ICSharpCode.TextEditor.Document
     /// </summary>
     public class TextDocument : IDocument
     {
-        string _text = "";
-        List<LineSegment> _lines = new List<LineSegment>();
+        string _text;
+        List<LineSegment> _lines;
         readonly List<TextAreaUpdate> _updates = new List<TextAreaUpdate>();
 
         public TextDocument()
