@@ -129,8 +129,10 @@ namespace TextEditor {
 
         public static void ArgumentPass(string[] args)
         {
-            // A forwarded call can arrive after the form has closed or before it exists.
-            if (_form == null)
+            // A forwarded call can arrive after the form has closed or before it exists; the
+            // field is read once, as closing the form clears it on the UI thread.
+            var form = _form;
+            if (form == null)
                 return;
 
             string language;
@@ -140,7 +142,7 @@ namespace TextEditor {
             // default when no dialect switch is given.
             ParseArguments(args, out language, out files, out datasource);
 
-            _form.OpenSync(language, files, datasource);
+            form.OpenSync(language, files, datasource);
         }
     }
 
