@@ -65,7 +65,7 @@ namespace ICSharpCode.TextEditor
             File.WriteAllText(fileName, Text);
         }
 
-        // The colours given before the control is shown are lost when it is created.
+        // Lines are shown once the control has its handle: colours given before it would be lost.
         protected override void OnHandleCreated(System.EventArgs e)
         {
             base.OnHandleCreated(e);
@@ -102,6 +102,11 @@ namespace ICSharpCode.TextEditor
 
         void ShowLines(TextAreaUpdate[] updates)
         {
+            if (!IsHandleCreated)
+            {
+                return;
+            }
+
             var lines = updates.Any(it => it.TextAreaUpdateType == TextAreaUpdateType.WholeTextArea)
                 ? Document.LineSegmentCollection
                 : updates.Select(it => Document.GetLineSegment(it.Line)).Distinct().ToList();
