@@ -93,8 +93,8 @@ namespace TextEditor.Highlighting
                 var text = document.TextContent.Substring(lineSegment.Offset, lineSegment.TotalLength);
                 if (!string.IsNullOrEmpty(text))
                 {
-                    bool isDefaultHighlight = false;
-                    ScanText(document, text, regex, lineSegment.Offset, ref isDefaultHighlight);
+                    bool update = false;
+                    ScanText(document, text, regex, lineSegment.Offset, ref update);
                     DoDefaultHighlight(document, lineSegment);
                     document.RequestUpdate(new TextAreaUpdate(TextAreaUpdateType.SingleLine, lineSegment.LineNumber));
                 }
@@ -148,9 +148,9 @@ namespace TextEditor.Highlighting
                 return;
             }
 
-            bool isDefaultHighlight = false;
+            bool update = false;
             var regex = Syntax.MainRule.Regex;
-            ScanText(document, text, regex, 0, ref isDefaultHighlight);
+            ScanText(document, text, regex, 0, ref update);
             DoDefaultHighlight(document);
 
             document.RequestUpdate(new TextAreaUpdate(TextAreaUpdateType.WholeTextArea));
@@ -255,10 +255,10 @@ namespace TextEditor.Highlighting
             return new HighlightColor(foreground, background, bold, italic);
         }
 
-        private void ApplyStyle(int offset, Capture group, IDocument document, HighlightingStyle style)
+        private void ApplyStyle(int offset, Capture capture, IDocument document, HighlightingStyle style)
         {
-            int realStart = group.Index + offset;
-            int realEnd = offset + group.Index + group.Length;
+            int realStart = capture.Index + offset;
+            int realEnd = offset + capture.Index + capture.Length;
             int startLine = document.GetLineNumberForOffset(realStart);
             int endLine = document.GetLineNumberForOffset(realEnd);
             LineSegment segment = document.GetLineSegmentForOffset(realStart);
