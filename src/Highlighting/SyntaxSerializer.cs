@@ -111,10 +111,10 @@ namespace TextEditor.Highlighting
 
             #region Styles
 
-            var stylesattr = xmlElement["Styles"];
-            if (stylesattr != null)
+            var stylesNode = xmlElement["Styles"];
+            if (stylesNode != null)
             {
-                var nodeList = stylesattr.SelectNodes("Style");
+                var nodeList = stylesNode.SelectNodes("Style");
                 if (nodeList != null)
                 {
                     foreach (XmlElement styleNode in nodeList)
@@ -310,24 +310,24 @@ namespace TextEditor.Highlighting
                                             break;
                                         case "RuleRef":
                                             //Rule resolve
-                                            string uname = childElement.Attributes["name"] != null ? childElement.Attributes["name"].Value : null;
-                                            if (string.IsNullOrEmpty(uname))
+                                            string childName = childElement.Attributes["name"] != null ? childElement.Attributes["name"].Value : null;
+                                            if (string.IsNullOrEmpty(childName))
                                             {
                                                 throw new ArgumentException("RuleRef name is empty or not specified");
                                             }
 
-                                            if (!syntax.AllRules.ContainsKey(uname))
+                                            if (!syntax.AllRules.ContainsKey(childName))
                                             {
-                                                if (!syntax.ExcludedRules.Contains(uname))
+                                                if (!syntax.ExcludedRules.Contains(childName))
                                                 {
-                                                    throw new ArgumentException("RuleRef [" + uname + "] not found");
+                                                    throw new ArgumentException("RuleRef [" + childName + "] not found");
                                                 }
                                             }
                                             else
                                             {
-                                                var urefRule = syntax.AllRules[uname];
+                                                var childRefRule = syntax.AllRules[childName];
 
-                                                sequence.Nodes.Add(new RuleNode(urefRule, childisOptional, childrepetition));
+                                                sequence.Nodes.Add(new RuleNode(childRefRule, childisOptional, childrepetition));
                                             }
                                             break;
                                         case "Sequence":
@@ -375,24 +375,24 @@ namespace TextEditor.Highlighting
                                         case "RuleRef":
                                             //Rule resolve
 
-                                            string uname = childElement.Attributes["name"] != null ? childElement.Attributes["name"].Value : null;
-                                            if (string.IsNullOrEmpty(uname))
+                                            string childName = childElement.Attributes["name"] != null ? childElement.Attributes["name"].Value : null;
+                                            if (string.IsNullOrEmpty(childName))
                                             {
                                                 throw new ArgumentException("RuleRef name is empty or not specified");
                                             }
 
-                                            if (!syntax.AllRules.ContainsKey(uname))
+                                            if (!syntax.AllRules.ContainsKey(childName))
                                             {
-                                                if (!syntax.ExcludedRules.Contains(uname))
+                                                if (!syntax.ExcludedRules.Contains(childName))
                                                 {
-                                                    throw new ArgumentException("RuleRef [" + uname + "] not found");
+                                                    throw new ArgumentException("RuleRef [" + childName + "] not found");
                                                 }
                                             }
                                             else
                                             {
-                                                var urefRule = syntax.AllRules[uname];
+                                                var childRefRule = syntax.AllRules[childName];
 
-                                                choice.Nodes.Add(new RuleNode(urefRule, childisOptional, childrepetition));
+                                                choice.Nodes.Add(new RuleNode(childRefRule, childisOptional, childrepetition));
                                             }
                                             break;
                                         case "Sequence":
