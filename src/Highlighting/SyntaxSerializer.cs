@@ -449,7 +449,7 @@ namespace TextEditor.Highlighting
 
         public static SyntaxRule ParseRule(XmlElement ruleNode, Syntax syntax)
         {
-            var rule = ParseRule((XmlNode)ruleNode);
+            var rule = ParseRule(ruleNode);
             if (string.IsNullOrEmpty(rule.Name))
             {
                 rule.Name = syntax.GetUnnamedName();
@@ -509,8 +509,7 @@ namespace TextEditor.Highlighting
             var document = new XmlDocument();
             document.LoadXml(Resources.iMacrosSyntax);
             
-            var syntax = FromXml(document, languageVersion);
-            return syntax;
+            return FromXml(document, languageVersion);
         }
     }
 }
