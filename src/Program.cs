@@ -8,7 +8,6 @@ using System;
 using System.ServiceModel;
 using System.Threading;
 using System.Windows.Forms;
-using TextEditor;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel.Channels;
@@ -30,9 +29,9 @@ namespace TextEditor {
             // forwards its arguments instead of opening a window.
             _proccessSync = new Mutex(true, @"Global\iMacrosEdit", out createdNew);
             if (!createdNew) {
-                var zClient = new ChannelFactory<IArgumentPass>(new NetNamedPipeBinding(), new EndpointAddress("net.pipe://localhost/iMacrosEdit"));
+                var channelFactory = new ChannelFactory<IArgumentPass>(new NetNamedPipeBinding(), new EndpointAddress("net.pipe://localhost/iMacrosEdit"));
 
-                IArgumentPass proxy = zClient.CreateChannel();
+                IArgumentPass proxy = channelFactory.CreateChannel();
                 proxy.ArgumentPass(args);
                 Environment.Exit(0);
             }
@@ -118,7 +117,7 @@ namespace TextEditor {
         }
         static void Application_ApplicationExit(object sender, EventArgs e) {
             if (_serviceHost != null)
-                (_serviceHost).Close();
+                _serviceHost.Close();
 
             if (_proccessSync != null)
                 _proccessSync.Close();
