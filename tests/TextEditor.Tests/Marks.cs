@@ -17,10 +17,12 @@ namespace TextEditor.Tests
                 .Select(word => Tuple.Create(document.TextContent.Substring(segment.Offset + word.Offset, word.Length), word.Color.Color)).ToList();
         }
 
+        static readonly Syntax MacroSyntax = SyntaxSerializer.GetImacrosSyntax("v7");
+
         // The foreground of a style of the macro syntax.
         public static Color Of(string style)
         {
-            return SyntaxSerializer.GetImacrosSyntax("v7").Styles.Single(it => it.Name == style).Foreground.Value;
+            return MacroSyntax.Styles.Single(it => it.Name == style).Foreground.Value;
         }
     }
 }
